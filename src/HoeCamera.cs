@@ -188,6 +188,9 @@ namespace HoeCam
                 ValheimBuildCamera.ClearBuildingView.Initialize(this);
                 ValheimBuildCamera.ClearBuildingView.MigrateReset(_resetKey);
                 _harmony.PatchAll(typeof(HoeCamera).Assembly);
+                TerrainPaintBatch.Enabled = _enabled;
+                TerrainPaintBatch.Log = Logger;
+                TileBoundsOptimization.Install(_harmony, Logger);
                 NativeTerrainStreamingCompatibility.Install(_harmony, Logger);
                 InstallBuildCameraCompatibility();
                 ConfigureTerrain();
@@ -705,6 +708,7 @@ namespace HoeCam
             if (message)
                 Notify("Hoe camera OFF: " + reason + ".");
             Logger.LogInfo("Hoe Cam stopped: " + reason);
+            TerrainStats.Flush(Logger);
         }
 
         private void RestoreRenderers()

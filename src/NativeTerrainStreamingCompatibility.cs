@@ -58,3 +58,14 @@ internal static class NativeTerrainStreamingCompatibility
         return false;
     }
 }
+
+/// <summary>
+/// Pure rule for BeforeEnter: only a proxy that Hoe Cam is creating right now, whose ZDO holds no
+/// location yet and that is not a saved baseline carrier, spawns at once. Any other proxy keeps
+/// InstaPort's staging.
+/// </summary>
+internal static class CarrierStreamingPolicy
+{
+    internal static bool RequiresImmediateSpawn(bool savedBaseline, bool creatingCarrier, bool noLocation)
+        => creatingCarrier && noLocation && !savedBaseline;
+}
