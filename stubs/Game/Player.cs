@@ -288,7 +288,6 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup) { m_visible = true; m_currentContainer = container; }
     public void Hide() { m_visible = false; m_currentContainer = null; }
-    private void Update() { if (m_visible && (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(KeyCode.Tab))) Hide(); }
 }
 
 public class Menu : MonoBehaviour
@@ -297,9 +296,12 @@ public class Menu : MonoBehaviour
     private bool m_visible;
     private void Awake() { instance = this; }
     public static bool IsVisible() => instance && instance.m_visible;
-    private void LateUpdate()
+    /// <summary>Escape closes an open inventory, or else opens and closes the menu.</summary>
+    private void Update()
     {
-        if (!InventoryGui.IsVisible() && (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyMenu"))) m_visible = !m_visible;
+        if (!ZInput.GetKeyDown(KeyCode.Escape) && !ZInput.GetButtonDown("JoyMenu")) return;
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        else m_visible = !m_visible;
     }
 }
 
