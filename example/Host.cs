@@ -34,7 +34,6 @@ public sealed class Host : IDisposable
     public ItemDrop.ItemData Hoe { get; private set; }
     public ItemDrop.ItemData Hammer { get; private set; }
     private readonly Action<string> output;
-    private readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private string hud = "";
     private bool focused = true;
 
@@ -140,8 +139,7 @@ public sealed class Host : IDisposable
     private ItemDrop.ItemData Tool(string name, string token)
     {
         var pieces = new GameObject(name + "PieceTable", true).AddComponent<PieceTable>();
-        prefabs[name] = new GameObject(name, true);
-        return new ItemDrop.ItemData { m_dropPrefab = prefabs[name], m_shared = { m_name = token, m_buildPieces = pieces } };
+        return new ItemDrop.ItemData { m_dropPrefab = new GameObject(name, true), m_shared = { m_name = token, m_buildPieces = pieces } };
     }
 
     /// <summary>Runs an input script: each line is a number of frames and what is held or done during them.</summary>

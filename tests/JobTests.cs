@@ -244,8 +244,8 @@ public class JobTests
         Strokes(host, 20);
         Assert.Equal(20f, Host.Ground(-16f, -17f), 3);
         Assert.NotEmpty(Object.FindObjectsByType<LocationProxy>(FindObjectsSortMode.None));
-        var compiler = Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None).Single(c => Heightmap.GetHeight(c.transform.position, out _) && c.transform.position == new Vector3(-32f, 0f, -32f));
-        Assert.All((float[])AccessTools.Field(typeof(TerrainComp), "m_levelDelta").GetValue(compiler), delta => Assert.True(Math.Abs(delta) <= 8f));
+        Assert.All(Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None).SelectMany(c => (float[])AccessTools.Field(typeof(TerrainComp), "m_levelDelta").GetValue(c)),
+            delta => Assert.True(Math.Abs(delta) <= 8f));
         host.Frames(1, "F6");
         var maps = new System.Collections.Generic.List<Heightmap>();
         Heightmap.FindHeightmap(Vector3.zero, 100f, maps);
@@ -349,7 +349,7 @@ public class JobTests
         Assert.True(Said(host, "Terrain paint batching: native paint loop matched"));
         Enter(host);
         Strokes(host, 1);
-        Heightmap tile = host.Player.transform.position.x < 0f ? Object.FindObjectsByType<Heightmap>(FindObjectsSortMode.None).First(m => m.IsPointInside(host.Aim, 0f)) : null;
+        Heightmap tile = Object.FindObjectsByType<Heightmap>(FindObjectsSortMode.None).First(m => m.IsPointInside(host.Aim, 0f));
         tile.WorldToVertex(host.Aim, out int x, out int y);
         Assert.Equal(1f, tile.m_paintMask.GetPixel(x, y).r);
         host.Frames(1, "F6");

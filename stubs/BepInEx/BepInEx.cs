@@ -106,7 +106,7 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal string Section, Key, Text;
+        internal string Section, Key;
         internal ConfigFile File;
         internal ConfigDescription Description;
         internal abstract object Boxed { get; set; }

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 public interface IDoodadController { }
 
@@ -204,25 +205,25 @@ public class ZInput
         { "Use", KeyCode.E }, { "GP", KeyCode.F }, { "Attack", KeyCode.Mouse0 }
     };
 
-    private static bool Read(string name, bool down)
+    private static bool Read(string name, Func<KeyCode, bool> key, Func<ButtonControl, bool> button)
     {
-        if (Keys.TryGetValue(name, out KeyCode key)) return down ? Input.GetKeyDown(key) : Input.GetKey(key);
+        if (Keys.TryGetValue(name, out KeyCode code)) return key(code);
         Gamepad pad = Gamepad.current;
         if (pad == null) return false;
-        if (name == "JoyGP") return pad.leftStickButton.isPressed && pad.rightStickButton.isPressed && (!down || pad.leftStickButton.wasPressedThisFrame || pad.rightStickButton.wasPressedThisFrame);
-        var button = name == "JoyLStick" || name == "JoyCrouch" ? pad.leftStickButton : name == "JoyRStick" ? pad.rightStickButton
+        if (name == "JoyGP") return pad.leftStickButton.isPressed && pad.rightStickButton.isPressed && (button(pad.leftStickButton) || button(pad.rightStickButton));
+        var control = name == "JoyLStick" || name == "JoyCrouch" ? pad.leftStickButton : name == "JoyRStick" ? pad.rightStickButton
             : name == "JoyButtonY" || name == "JoyInventory" ? pad.buttonNorth : name == "JoyJump" ? pad.buttonSouth
             : name == "JoyMenu" || name == "JoyStart" ? pad.startButton : name == "JoyHotbarLeft" ? pad.dpad.left
             : name == "JoyHotbarRight" ? pad.dpad.right : name == "JoyHotbarUse" ? pad.dpad.down : null;
-        return button != null && (down ? button.wasPressedThisFrame : button.isPressed);
+        return control != null && button(control);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButton(string name) => Read(name, false);
+    public static bool GetButton(string name) => Read(name, Input.GetKey, b => b.isPressed);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonDown(string name) => Read(name, true);
+    public static bool GetButtonDown(string name) => Read(name, Input.GetKeyDown, b => b.wasPressedThisFrame);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonUp(string name) => false;
+    public static bool GetButtonUp(string name) => Read(name, Input.GetKeyUp, b => b.wasReleasedThisFrame);
     public static bool GetKey(KeyCode key) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
     public static bool GetMouseButton(int button) => Input.GetKey(KeyCode.Mouse0 + button);

@@ -88,8 +88,7 @@ public class ZoneSystem : MonoBehaviour
     }
 
     private void Awake() { instance = this; }
-    private ZoneLocation GetLocation(int hash) => m_locations.FirstOrDefault(l => l.m_prefabName.GetStableHashCode() == hash);
-    internal ZoneLocation FindLocation(int hash) => GetLocation(hash);
+    internal ZoneLocation GetLocation(int hash) => m_locations.FirstOrDefault(l => l.m_prefabName.GetStableHashCode() == hash);
     public bool ShouldDelayProxyLocationSpawning(int hash) => false;
     public bool GetGlobalKey(string name) => false;
 }
@@ -125,7 +124,7 @@ public class LocationProxy : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SpawnLocation()
     {
-        ZoneSystem.ZoneLocation location = ZoneSystem.instance.FindLocation(m_nview.GetZDO().GetInt(ZDOVars.s_location));
+        ZoneSystem.ZoneLocation location = ZoneSystem.instance.GetLocation(m_nview.GetZDO().GetInt(ZDOVars.s_location));
         if (location == null || m_instance) return false;
         location.m_prefab.Load();
         m_instance = Instantiate(location.m_prefab.Asset, transform.position, transform.rotation);

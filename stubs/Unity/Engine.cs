@@ -46,17 +46,12 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
+    /// <summary>A linear congruential generator whose whole state can be saved and put back.</summary>
     public static class Random
     {
-        public struct State { internal int seed; }
-        private static System.Random generator = new System.Random(1);
-        private static int seed = 1;
-        public static State state
-        {
-            get => new State { seed = seed };
-            set { seed = value.seed; generator = new System.Random(seed); }
-        }
-        public static float value { get { float result = (float)generator.NextDouble(); seed = generator.Next(); generator = new System.Random(seed); return result; } }
+        public struct State { internal uint seed; }
+        public static State state { get; set; } = new State { seed = 1 };
+        public static float value { get { uint seed = state.seed * 1664525u + 1013904223u; state = new State { seed = seed }; return (seed >> 8) / 16777216f; } }
     }
 
     public enum KeyCode
@@ -206,7 +201,7 @@ namespace UnityEngine
             if (terrain == null || (layerMask & 1 << LayerMask.NameToLayer("terrain")) == 0) return false;
             direction = direction.normalized;
             float previous = 0f;
-            for (float t = 0f; t <= maxDistance; t = Math.Min(maxDistance + 1f, t + 0.25f))
+            for (float t = 0f; t <= maxDistance; t += 0.25f)
             {
                 if (Below(origin + direction * t))
                 {

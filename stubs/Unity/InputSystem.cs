@@ -36,7 +36,8 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public void Set(bool pressed) { wasPressedThisFrame = pressed && !isPressed; isPressed = pressed; }
+        public bool wasReleasedThisFrame { get; private set; }
+        public void Set(bool pressed) { wasPressedThisFrame = pressed && !isPressed; wasReleasedThisFrame = !pressed && isPressed; isPressed = pressed; }
     }
 
     public sealed class DpadControl
