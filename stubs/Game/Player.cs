@@ -255,7 +255,6 @@ public class GameCamera : MonoBehaviour
     private void Awake() { instance = this; }
     public static bool InFreeFly() => m_freeFlyActive;
     public void AddShake(float intensity) { m_shakeIntensity = Mathf.Max(m_shakeIntensity, intensity); }
-    public float ShakeIntensity => m_shakeIntensity;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate() { UpdateCamera(Time.unscaledDeltaTime); }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public static int frameCount { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
-        public static float time => unscaledTime;
         public static float deltaTime => unscaledDeltaTime;
     }
 
@@ -117,7 +116,6 @@ namespace UnityEngine
         public Color startColor, endColor;
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public enum LightType { Spot, Directional, Point }
@@ -170,7 +168,6 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
         }
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void Apply() { }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }

@@ -91,7 +91,6 @@ namespace UnityEngine
         private T Attach<T>(T component) where T : Component { component.m_gameObject = this; m_components.Add(component); return component; }
 
         public T GetComponent<T>() { foreach (Component c in m_components) if (c is T value && c) return value; return default; }
-        public T[] GetComponents<T>() => m_components.Where(c => c).OfType<T>().ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); GetComponentsInChildren(includeInactive, list); return list.ToArray(); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
@@ -153,7 +152,6 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_gameObject.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
@@ -193,8 +191,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform value, bool worldPositionStays)
         {
@@ -217,7 +213,6 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
         public bool IsChildOf(Transform ancestor) { for (Transform t = this; t; t = t.m_parent) if (t == ancestor) return true; return false; }
     }
