@@ -253,14 +253,20 @@ public sealed class Host : IDisposable
         File.WriteAllLines(path, lines);
     }
 
-    private static IEnumerable<MonoBehaviour> Behaviours() =>
-        Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
-            .OrderBy(b => (b.GetType().GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0).ToList();
+    private static readonly Dictionary<Type, int> ExecutionOrder = new Dictionary<Type, int>();
+    private static int Order(Type type)
+    {
+        if (!ExecutionOrder.TryGetValue(type, out int order))
+            ExecutionOrder[type] = order = (type.GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0;
+        return order;
+    }
+    private static List<MonoBehaviour> Behaviours() =>
+        Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).OrderBy(b => Order(b.GetType())).ToList();
 
     /// <summary>One frame in Unity's order: Update, LateUpdate, the main camera's render, then OnGUI on Repaint.</summary>
     private void Step()
     {
-        List<MonoBehaviour> behaviours = Behaviours().ToList();
+        List<MonoBehaviour> behaviours = Behaviours();
         foreach (MonoBehaviour behaviour in behaviours) if (behaviour.isActiveAndEnabled) behaviour.SendMessage("Update");
         foreach (MonoBehaviour behaviour in behaviours) if (behaviour.isActiveAndEnabled) behaviour.SendMessage("LateUpdate");
         if (Camera.main) Camera.main.Render();
@@ -277,6 +283,7 @@ public sealed class Host : IDisposable
     public string Status => Private<string>("_terrainStatus");
     public Vector3 Aim => Private<Vector3>("_terrainPoint");
     public bool HasAim => Private<bool>("_hasTerrain");
+    public GameObject Ghost => AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Player) as GameObject;
     public LineRenderer Ring => Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None).FirstOrDefault(r => r.name == "HoeCam_BrushPreview");
     public Light CameraLight => Camera ? Camera.GetComponentsInChildren<Light>().FirstOrDefault() : null;
     public static float Ground(float x, float z) => Heightmap.GetHeight(new Vector3(x, 0f, z), out float height) ? height : float.NaN;
@@ -299,9 +306,8 @@ public sealed class Host : IDisposable
         }
         if (Player)
         {
-            GameObject ghost = AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Player) as GameObject;
-            int shown = Player.GetComponentsInChildren<Renderer>(true).Count(r => r.isVisible);
-            state += " bodyRenderers=" + shown + "/" + Player.GetComponentsInChildren<Renderer>(true).Length + " ghost=" + (ghost && ghost.activeSelf ? "on" : "off") + " placed=" + Player.m_placedPieces;
+            Renderer[] renderers = Player.GetComponentsInChildren<Renderer>(true);
+            state += " bodyRenderers=" + renderers.Count(r => r.isVisible) + "/" + renderers.Length + " ghost=" + (Ghost && Ghost.activeSelf ? "on" : "off") + " placed=" + Player.m_placedPieces;
         }
         state += " inventory=" + (InventoryGui.IsVisible() ? "open" : "closed") + " hotbar=" + Hotbar.m_selected + "/" + Hotbar.m_used + " gp=" + (Player ? Player.m_guardianPowerUses : 0) + " rumble=" + F(ZInput.instance.m_rumble);
         state += " cameraLight=" + (CameraLight ? "on" : "off") + " env=" + (Environment.m_appliedEnv?.m_name ?? "-") + "@" + F(Environment.m_appliedDayFraction) + " mist=" + (Mist.Any(r => r.isVisible) ? "drawn" : "hidden");

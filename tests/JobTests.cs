@@ -129,12 +129,12 @@ public class JobTests
         Assert.False(InventoryGui.IsVisible());
         Assert.Equal(0, host.Player.m_guardianPowerUses + host.Player.m_placedPieces + host.Hotbar.m_selected);
         Assert.Equal(0f, ZInput.instance.m_rumble);
-        Assert.False(((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(host.Player)).activeSelf);
+        Assert.False(host.Ghost.activeSelf);
         host.Frames(1, "keyboard", "F6"); host.Frames(10);
         host.Frames(1, "F"); host.Frames(1, "chest");
         Assert.Equal(1, host.Player.m_guardianPowerUses);
         Assert.True(InventoryGui.IsVisible());
-        Assert.True(((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(host.Player)).activeSelf);
+        Assert.True(host.Ghost.activeSelf);
     }
 
     [Fact]
@@ -202,7 +202,7 @@ public class JobTests
         Assert.Equal(8f, host.Player.m_maxPlaceDistance);
         Assert.False(body.forceRenderingOff);
         Assert.Null(host.CameraLight);
-        Assert.True(((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(host.Player)).activeSelf);
+        Assert.True(host.Ghost.activeSelf);
     }
 
     [Fact]
