@@ -239,8 +239,8 @@ namespace HoeCam
                 if (Application.isFocused && _reportKey.Value.IsDown())
                 {
                     WriteDiagnostics("F12 before reload");
-                    StopCamera("Configuration reload", false);
                     ResetInput();
+                    StopCamera("Configuration reload", false);
                     Config.Reload();
                     RefreshIndicatorText();
                     _failed = false;
