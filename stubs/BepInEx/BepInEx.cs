@@ -122,7 +122,7 @@ namespace BepInEx.Configuration
         public T Value
         {
             get => value;
-            set { this.value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value; File?.Save(); }
+            set { Boxed = value; File?.Save(); }
         }
         internal override object Boxed { get => value; set => this.value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : (T)value; }
         internal override object Default => DefaultValue;

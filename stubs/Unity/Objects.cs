@@ -74,12 +74,7 @@ namespace UnityEngine
         public bool activeInHierarchy => m_active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_active = value;
 
-        public T AddComponent<T>() where T : Component, new()
-        {
-            T component = Attach(new T());
-            if (!m_prefab) component.SendMessage("Awake");
-            return component;
-        }
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
