@@ -14,7 +14,7 @@ namespace HoeCam
 
         internal static void Stop()
         {
-            if ((bool)(Object)GameCamera.instance)
+            if (GameCamera.instance)
                 Shake(GameCamera.instance) = 0f;
             ZInput.StopGamepadRumble();
         }
@@ -27,7 +27,7 @@ namespace HoeCam
             /// and is active.
             /// </summary>
             private static bool Prefix() =>
-                !(bool)(Object)HoeCamera.Instance || !HoeCamera.Instance.Active;
+                !HoeCamera.Instance || !HoeCamera.Instance.Active;
         }
 
     }

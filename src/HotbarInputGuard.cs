@@ -9,8 +9,8 @@ namespace HoeCam
     {
         internal static bool OwnsInput()
         {
-            var c = HoeCamera.Instance;
-            return (bool)c && c.ControlsOwned(Player.m_localPlayer);
+            var plugin = HoeCamera.Instance;
+            return plugin && plugin.ControlsOwned(Player.m_localPlayer);
         }
 
         internal static bool IsHotbarButton(string name) =>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace HoeCam
 {
@@ -39,7 +38,7 @@ namespace HoeCam
         {
             // A destroyed or missing root, such as an effect instance already gone, is skipped
             // without error.
-            if (!(bool)(Object)root) return;
+            if (!root) return;
             RendererScan.Clear();
             LightScan.Clear();
             root.GetComponentsInChildren(true, RendererScan);
@@ -48,8 +47,8 @@ namespace HoeCam
             // Objects under the camera are left visible so the camera's own children are not
             // hidden with the player.
             foreach (var renderer in RendererScan)
-                if ((bool)(Object)renderer &&
-                    (!(bool)(Object)camera || !renderer.transform.IsChildOf(camera.transform)))
+                if (renderer &&
+                    (!camera || !renderer.transform.IsChildOf(camera.transform)))
                 {
                     SeenRenderers.Add(renderer);
                     // The original value is stored only once, so repeated scans never record the
@@ -60,8 +59,8 @@ namespace HoeCam
                 }
 
             foreach (var light in LightScan)
-                if ((bool)(Object)light &&
-                    (!(bool)(Object)camera || !light.transform.IsChildOf(camera.transform)))
+                if (light &&
+                    (!camera || !light.transform.IsChildOf(camera.transform)))
                 {
                     SeenLights.Add(light);
                     if (!Lights.ContainsKey(light))
@@ -75,7 +74,7 @@ namespace HoeCam
             // A null or destroyed player restores everything rather than keeping stale objects
             // hidden.
             var playerComponent = player as Component;
-            if (!(bool)(Object)playerComponent)
+            if (!playerComponent)
             {
                 Restore();
                 return;
@@ -144,17 +143,17 @@ namespace HoeCam
             {
                 // Entries whose object was destroyed are dropped, and living ones that left the
                 // player get their original state back.
-                if (!(bool)(Object)original.Key || !SeenRenderers.Contains(original.Key))
+                if (!original.Key || !SeenRenderers.Contains(original.Key))
                 {
-                    if ((bool)(Object)original.Key) original.Key.forceRenderingOff = original.Value;
+                    if (original.Key) original.Key.forceRenderingOff = original.Value;
                     RetiredRenderers.Add(original.Key);
                 }
             }
             foreach (var original in Lights)
             {
-                if (!(bool)(Object)original.Key || !SeenLights.Contains(original.Key))
+                if (!original.Key || !SeenLights.Contains(original.Key))
                 {
-                    if ((bool)(Object)original.Key) original.Key.enabled = original.Value;
+                    if (original.Key) original.Key.enabled = original.Value;
                     RetiredLights.Add(original.Key);
                 }
             }
@@ -167,9 +166,9 @@ namespace HoeCam
             // Destroyed objects are skipped; everything else returns to its recorded state before
             // tracking is cleared.
             foreach (var original in Renderers)
-                if ((bool)(Object)original.Key) original.Key.forceRenderingOff = original.Value;
+                if (original.Key) original.Key.forceRenderingOff = original.Value;
             foreach (var original in Lights)
-                if ((bool)(Object)original.Key) original.Key.enabled = original.Value;
+                if (original.Key) original.Key.enabled = original.Value;
             Renderers.Clear();
             Lights.Clear();
             SeenRenderers.Clear();
