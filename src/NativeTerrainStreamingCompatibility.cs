@@ -48,7 +48,7 @@ internal static class NativeTerrainStreamingCompatibility
         // Spawns immediately only when the policy says so for this baseline flag, an active
         // carrier creation, and a zero location hash; any other proxy keeps InstaPort's staging.
         if (zdo == null || !CarrierStreamingPolicy.RequiresImmediateSpawn(
-                zdo.GetBool("HoeCam.NativeBaseline.v1"),
+                zdo.GetBool(NativeTerrainBaseline.Marker),
                 NativeTerrainBaseline.CreatingCarrier > 0,
                 zdo.GetInt(ZDOVars.s_location) == 0))
             return true;
