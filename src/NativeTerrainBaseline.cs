@@ -118,12 +118,12 @@ namespace HoeCam
             /// The edit call moves the op counter and last point/radius, so writing back the saved
             /// values lets a rolled-back or no-op stroke leave no trace.
             /// </summary>
-            internal void Metadata() { Ops.SetValue(Comp, Op); LastPoint.SetValue(Comp, Last); LastRadius.SetValue(Comp, Radius); }
+            internal void RestoreMetadata() { Ops.SetValue(Comp, Op); LastPoint.SetValue(Comp, Last); LastRadius.SetValue(Comp, Radius); }
 
             internal void Restore()
             {
                 for (int i = 0; i < Win.Count; i++) { int p = Win.Index(i); L[p] = OldL[i]; S[p] = OldS[i]; H[p] = OldH[i]; P[p] = OldP[i]; C[p] = OldC[i]; }
-                Metadata();
+                RestoreMetadata();
             }
 
             internal void Compare()
@@ -143,7 +143,7 @@ namespace HoeCam
 
         internal static bool EditStroke(List<Heightmap> maps, List<TerrainComp> comps, Vector3 pt, TerrainOp.Settings settings, BrushCost cost, out bool changed, out string failure)
         {
-            long start = System.Diagnostics.Stopwatch.GetTimestamp(); int core = 0, seamBlocks = 0, carriers = 0, removed = 0, seamCells = 0; bool appStroke = false;
+            long start = System.Diagnostics.Stopwatch.GetTimestamp(); int savedTiles = 0, baselinePoints = 0, carriers = 0, removed = 0, rollbackSamples = 0; bool succeeded = false;
             changed = false; failure = null;
             List<Tile> tiles = new List<Tile>(maps.Count);
             List<ZNetView> created = new List<ZNetView>();
@@ -160,7 +160,7 @@ namespace HoeCam
                     // be stale.
                     if (!comps[i].IsOwner() || maps[i].HaveQueuedRebuild()) throw new InvalidOperationException("Waiting for synchronized terrain");
                     Tile t = new Tile(maps[i], comps[i], pt, radius, maps.Count > 1); tiles.Add(t);
-                    seamCells += t.Win.Count;
+                    rollbackSamples += t.Win.Count;
                 }
                 // Seams are checked before any edit, so an unloaded neighbour fails the stroke
                 // with nothing changed.
@@ -179,7 +179,7 @@ namespace HoeCam
                 {
                     // Vertex x maps to world origin.x + (x - width/2) * scale. With width 64 and
                     // scale 1, vertex 0 lies 32 units west of the tile origin.
-                    int cx, cy; t.Map.WorldToVertex(pt, out cx, out cy); float bound = radius / t.Map.m_scale; int center = t.Map.m_width;
+                    int cx, cy; t.Map.WorldToVertex(pt, out cx, out cy); float bound = radius / t.Map.m_scale; int width = t.Map.m_width;
                     for (int i = 0; i < t.Win.Count; i++)
                     {
                         int p = t.Win.Index(i), x = p % t.Win.Pitch, y = p / t.Win.Pitch;
@@ -193,7 +193,7 @@ namespace HoeCam
                         // carriers exist nearby, so those carriers can be replaced.
                         bool levelUpdate = settings.m_level && occupied.Count > 0 && (x - cx) * (x - cx) + (y - cy) * (y - cy) <= bound * bound;
                         if (!need && !levelUpdate) continue;
-                        Vector2 key = new Vector2(t.Origin.x + (x - center / 2) * t.Map.m_scale, t.Origin.z + (y - center / 2) * t.Map.m_scale);
+                        Vector2 key = new Vector2(t.Origin.x + (x - width / 2) * t.Map.m_scale, t.Origin.z + (y - width / 2) * t.Map.m_scale);
                         if (!need && !occupied.ContainsKey(key)) continue;
                         // The stroke's delta (cur - old) is added to the height read from the map.
                         float h = t.Origin.y + t.Map.GetHeight(x, y) + (cur - old); if (float.IsNaN(h) || float.IsInfinity(h)) throw new InvalidOperationException("Invalid terrain height");
@@ -209,7 +209,7 @@ namespace HoeCam
                         c.Unit &= t.Map.m_scale == 1f && Whole(key.x) && Whole(key.y);
                         // An edge vertex is shared by 2 tiles and a corner by 4: x=0 and y=width
                         // gives 2*2.
-                        c.Copies = Math.Max(c.Copies, (x == 0 || x == center ? 2 : 1) * (y == 0 || y == center ? 2 : 1));
+                        c.Copies = Math.Max(c.Copies, (x == 0 || x == width ? 2 : 1) * (y == 0 || y == width ? 2 : 1));
                     }
                 }
 
@@ -247,7 +247,7 @@ namespace HoeCam
                     EnsureTemplate(); if (selectedWorld.ShouldDelayProxyLocationSpawning(locationName.GetStableHashCode())) throw new InvalidOperationException("Loading native terrain carrier — try again");
                     foreach (Block b in blocks) foreach (Cell c in b.Cells)
                     {
-                        seamBlocks++;
+                        baselinePoints++;
                         foreach (Existing old in nearby)
                         {
                             // 1.415 ≈ √2 reaches a square modifier's corner: radius 2 gives a
@@ -277,22 +277,22 @@ namespace HoeCam
                 }
                 // Compare runs after the zeroing. Untouched tiles get their metadata restored, and
                 // ownership is rechecked after the spawns.
-                bool dirty = false; foreach (Tile t in tiles) { t.Compare(); if (!t.HeightDirty && !t.PaintDirty) t.Metadata(); dirty |= t.HeightDirty || t.PaintDirty || t.CarrierDirty; if (!t.Comp.IsOwner()) throw new InvalidOperationException("Terrain ownership changed — try again"); }
+                bool dirty = false; foreach (Tile t in tiles) { t.Compare(); if (!t.HeightDirty && !t.PaintDirty) t.RestoreMetadata(); dirty |= t.HeightDirty || t.PaintDirty || t.CarrierDirty; if (!t.Comp.IsOwner()) throw new InvalidOperationException("Terrain ownership changed — try again"); }
                 foreach (ZNetView v in retiredSet) if (!v || !v.IsValid() || !v.IsOwner()) throw new InvalidOperationException("Terrain baseline ownership changed — try again");
                 // Nothing changed: success with changed false and no cost charged.
-                if (!dirty) { appStroke = true; return true; }
+                if (!dirty) { succeeded = true; return true; }
                 // This is still before commitStarted, so a shortfall rolls everything back.
                 if (!cost.Enough()) throw new InvalidOperationException("Not enough stone in inventory; terrain unchanged");
                 // From here on nothing is restored; a failure only re-pokes the maps. Order is
                 // save, pay, then destroy retired carriers.
                 commitStarted = true;
-                foreach (Tile t in tiles) if (t.HeightDirty || t.PaintDirty) { Save.Invoke(t.Comp, new object[] { false }); core++; }
+                foreach (Tile t in tiles) if (t.HeightDirty || t.PaintDirty) { Save.Invoke(t.Comp, new object[] { false }); savedTiles++; }
                 cost.Pay();
                 foreach (ZNetView v in retiredSet) { v.Destroy(); removed++; }
                 // Only paint-only tiles pass true as the second argument.
                 foreach (Tile t in tiles) if (t.HeightDirty || t.PaintDirty || t.CarrierDirty) t.Map.Poke(1, !t.HeightDirty && !t.CarrierDirty);
                 if (ClutterSystem.instance) ClutterSystem.instance.ResetGrass(pt, radius);
-                changed = appStroke = true; lastError = null; return true;
+                changed = succeeded = true; lastError = null; return true;
             }
             catch (Exception e)
             {
@@ -309,7 +309,7 @@ namespace HoeCam
                 if (lastError != failure) { lastError = failure; Debug.LogWarning("[HoeCam] Terrain stroke " + (commitStarted ? "commit failed: " : "cancelled: ") + inner); }
                 return false;
             }
-            finally { TerrainStats.Record(start, appStroke, changed, core, seamBlocks, carriers, removed, seamCells); }
+            finally { TerrainStats.Record(start, succeeded, changed, savedTiles, baselinePoints, carriers, removed, rollbackSamples); }
         }
 
         /// <summary>
@@ -329,18 +329,18 @@ namespace HoeCam
         private static void CheckSeams(Tile t, List<Tile> all, Vector3 pt, float rad)
         {
             int x, y; t.Map.WorldToVertex(pt, out x, out y); int mx, my; t.Map.WorldToVertexMask(pt, out mx, out my);
-            int pitch = t.Map.m_width; int hx = (int)Math.Ceiling(rad / t.Map.m_scale);
+            int width = t.Map.m_width; int hx = (int)Math.Ceiling(rad / t.Map.m_scale);
             // Returns early when the window lies strictly inside both the vertex and mask grids,
             // so it touches no border vertex.
-            if (x - hx > 0 && x + hx < pitch && y - hx > 0 && y + hx < pitch && mx - hx > 0 && mx + hx < pitch && my - hx > 0 && my + hx < pitch) return;
-            int minX = Math.Max(0, Math.Min(x, mx) - hx), maxX = Math.Min(pitch, Math.Max(x, mx) + hx), minY = Math.Max(0, Math.Min(y, my) - hx), maxY = Math.Min(pitch, Math.Max(y, my) + hx);
+            if (x - hx > 0 && x + hx < width && y - hx > 0 && y + hx < width && mx - hx > 0 && mx + hx < width && my - hx > 0 && my + hx < width) return;
+            int minX = Math.Max(0, Math.Min(x, mx) - hx), maxX = Math.Min(width, Math.Max(x, mx) + hx), minY = Math.Max(0, Math.Min(y, my) - hx), maxY = Math.Min(width, Math.Max(y, my) + hx);
             for (int vy = minY; vy <= maxY; vy++) for (int vx = minX; vx <= maxX; vx++)
             {
                 // Border vertices belong to 2 tiles, corners to 4. Each must be inside that many
                 // loaded tiles of the same width and scale.
-                int owners = (vx == 0 || vx == pitch ? 2 : 1) * (vy == 0 || vy == pitch ? 2 : 1); if (owners == 1) continue;
-                Vector3 v = t.Origin + new Vector3((vx - pitch / 2) * t.Map.m_scale, 0f, (vy - pitch / 2) * t.Map.m_scale); int count = 0;
-                foreach (Tile o in all) if (o.Map.IsPointInside(v, 0f) && o.Map.m_width == pitch && o.Map.m_scale == t.Map.m_scale) count++;
+                int owners = (vx == 0 || vx == width ? 2 : 1) * (vy == 0 || vy == width ? 2 : 1); if (owners == 1) continue;
+                Vector3 v = t.Origin + new Vector3((vx - width / 2) * t.Map.m_scale, 0f, (vy - width / 2) * t.Map.m_scale); int count = 0;
+                foreach (Tile o in all) if (o.Map.IsPointInside(v, 0f) && o.Map.m_width == width && o.Map.m_scale == t.Map.m_scale) count++;
                 if (count != owners) throw new InvalidOperationException("Load both sides of the terrain border before editing");
             }
         }
@@ -374,14 +374,14 @@ namespace HoeCam
                 if (Math.Abs(p.x - pt.x) > limit || Math.Abs(p.z - pt.z) > limit) continue;
                 ZNetView view = t.GetComponentInParent<ZNetView>();
                 ZDO z = view && view.IsValid() ? view.GetZDO() : null;
-                bool app = z != null && z.GetBool(Marker, false), group = z != null && z.GetBool(GroupMarker, false);
+                bool single = z != null && z.GetBool(Marker, false), group = z != null && z.GetBool(GroupMarker, false);
                 // Unmarked, non-player modifiers below order 1000000 are skipped.
-                if (!app && !group && !t.m_playerModifiction && t.m_sortOrder < 1000000) continue;
+                if (!single && !group && !t.m_playerModifiction && t.m_sortOrder < 1000000) continue;
                 // Strict means the ZDO and component match exactly what SpawnBlock writes. A
                 // marked object that fails this is not treated as a carrier and counts as
                 // ForeignOrder if its order is high.
-                bool strict = (app || group) && z.GetBool("HasFieldsTerrainModifier", false) && z.GetBool("HasFieldsLocation", false) && view.GetComponent<LocationProxy>() && t.m_level && t.m_square && !t.m_playerModifiction && !t.m_useTerrainCompiler && (!t.m_smooth || t.m_smoothRadius < 0f) && (!t.m_paintCleared || t.m_paintRadius < 0f);
-                Existing e = new Existing { Pos = p, Radius = bound, Order = t.m_sortOrder, Single = strict && app && !group && t.m_levelRadius == SingleVertexRadius, Group = strict && group && !app && t.m_levelRadius > 0f, Legacy = t.m_playerModifiction && (t.m_level || t.m_smooth), ForeignOrder = (!strict || (!app && !group)) && !t.m_playerModifiction && t.m_sortOrder >= 1000000, View = view };
+                bool strict = (single || group) && z.GetBool("HasFieldsTerrainModifier", false) && z.GetBool("HasFieldsLocation", false) && view.GetComponent<LocationProxy>() && t.m_level && t.m_square && !t.m_playerModifiction && !t.m_useTerrainCompiler && (!t.m_smooth || t.m_smoothRadius < 0f) && (!t.m_paintCleared || t.m_paintRadius < 0f);
+                Existing e = new Existing { Pos = p, Radius = bound, Order = t.m_sortOrder, Single = strict && single && !group && t.m_levelRadius == SingleVertexRadius, Group = strict && group && !single && t.m_levelRadius > 0f, Legacy = t.m_playerModifiction && (t.m_level || t.m_smooth), ForeignOrder = (!strict || (!single && !group)) && !t.m_playerModifiction && t.m_sortOrder >= 1000000, View = view };
                 if (e.Single) singles[new Vector2(p.x, p.z)] = e; result.Add(e);
             }
             return result;
