@@ -73,7 +73,6 @@ namespace HoeCam
         /// </summary>
         private static string MarkerFor(int r) { return r != 0 ? GroupMarker : Marker; }
 
-        #region stroke-atomic seam-safe implementation
         internal const string GroupMarker = "HoeCam.NativePatch.v2";
         internal static List<Heightmap> EditingPaintMaps;
 
@@ -513,6 +512,5 @@ namespace HoeCam
             }
             finally { CreatingCarrier--; UnityEngine.Random.state = prior; }
         }
-        #endregion
     }
 }
