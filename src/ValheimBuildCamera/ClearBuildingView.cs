@@ -86,7 +86,7 @@ public static class ClearBuildingView {
                 if (!env || !PrepareClear(env)) { Notify("Clear building view unavailable: clear weather preset was not found."); return; }
                 // Another copy's lease is released through its stored Stop before this copy takes
                 // over, so only one clear view runs per process.
-                object previousToken; if (!OwnsLease && lease.TryGetValue("release", out previousToken)) ((Action)previousToken)();
+                object previousRelease; if (!OwnsLease && lease.TryGetValue("release", out previousRelease)) ((Action)previousRelease)();
                 // A separately loaded build camera with its own clear view is stopped as well.
                 if (externalStop != null) externalStop.Invoke(null, null);
                 lease["owner"] = token; lease["release"] = new Action(Stop);
